@@ -155,6 +155,7 @@ namespace Microsoft.Web.WebView2.WinForms
 {
     using Microsoft.Web.WebView2.Core;
 
+    // A Panel rather than a bare Control, because Mono lays out a docked child only inside a Panel.
     public class WebView2 : Panel
     {
         private readonly TextBox page = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, BorderStyle = BorderStyle.None, Dock = DockStyle.Fill };

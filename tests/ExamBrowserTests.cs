@@ -45,7 +45,8 @@ namespace RenneTro.Exambro.Tests
             {
                 ManualResetEvent program = ProgramRun.Start(Saved(server.Url, true, true));
                 var form = ProgramRun.WaitForForm<ExamBrowserForm>();
-                ProgramRun.Until(() => server.Requests.Skip(1).Any(r => r.StartsWith("GET / ")), "the exam page request");
+                // The check screen's server probe comes first, then the exam window's page request.
+                ProgramRun.Until(() => server.Count("GET / ") == 2, "the exam page request");
 
                 ProgramRun.OnUi(form, form.Close);
                 Exit(form, "salah");
@@ -70,10 +71,10 @@ namespace RenneTro.Exambro.Tests
             {
                 ManualResetEvent program = ProgramRun.Start(Saved(school.Url + "ujian", strict, true));
                 var form = ProgramRun.WaitForForm<ExamBrowserForm>();
-                ProgramRun.Until(() => school.Requests.Any(r => r.StartsWith("GET /ujian ")), "the exam page request");
+                ProgramRun.Until(() => school.Count("GET /ujian ") == 2, "the exam page request");
                 Thread.Sleep(1000);
 
-                Assert.Equal(expectedForeignRequests, foreign.RequestCount);
+                Assert.Equal(expectedForeignRequests, foreign.Count("GET / "));
                 Exit(form, "pengawas");
                 Assert.True(program.WaitOne(10000));
             }

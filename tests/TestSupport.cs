@@ -22,7 +22,7 @@ namespace RenneTro.Exambro.Tests
     public sealed class TestServer : IDisposable
     {
         private readonly TcpListener listener;
-        public readonly List<string> Requests = new List<string>();
+        private readonly List<string> requests = new List<string>();
         public string Url { get; private set; }
 
         public TestServer(string ip, Func<string, string> respond)
@@ -43,7 +43,7 @@ namespace RenneTro.Exambro.Tests
                             var head = new StringBuilder();
                             string line;
                             while (!string.IsNullOrEmpty(line = reader.ReadLine())) head.AppendLine(line);
-                            lock (Requests) Requests.Add(head.ToString());
+                            lock (requests) requests.Add(head.ToString());
                             byte[] answer = Encoding.ASCII.GetBytes(respond(head.ToString()));
                             stream.Write(answer, 0, answer.Length);
                         }
@@ -53,7 +53,13 @@ namespace RenneTro.Exambro.Tests
             }) { IsBackground = true }.Start();
         }
 
-        public int RequestCount { get { lock (Requests) return Requests.Count; } }
+        /// <summary>
+        /// How many requests so far began with the given text, such as "GET /ujian ".
+        /// </summary>
+        public int Count(string requestStart)
+        {
+            lock (requests) return requests.Count(r => r.StartsWith(requestStart));
+        }
 
         public static string Answer(string status, string headers, string body)
         {
