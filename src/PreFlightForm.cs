@@ -73,6 +73,16 @@ namespace RenneTro.Exambro
         /// a second scan request is ignored instead of starting a parallel scan.
         /// </summary>
         private bool isScanning = false;
+        /// <summary>
+        /// Set when settings change while a scan runs: that scan probed the old settings, so its
+        /// completion shows nothing and starts a new scan instead.
+        /// </summary>
+        private bool rescanPending = false;
+        /// <summary>
+        /// True while the settings dialog is open, so a scan that completes under it starts no
+        /// countdown.
+        /// </summary>
+        private bool settingsOpen = false;
 
         public PreFlightForm(ExamConfig initialConfig)
         {
@@ -452,6 +462,7 @@ namespace RenneTro.Exambro
                 // later scans. If the worker threw, nothing below runs: the rows keep their
                 // pending text and the start button stays disabled until another scan.
                 isScanning = false;
+                if (rescanPending && !this.IsDisposed) { rescanPending = false; RunDiagnosticsAsync(); return; }
                 if (this.IsDisposed || e.Error != null) return;
 
                 var dict = (Dictionary<string, object>)e.Result;
@@ -545,7 +556,7 @@ namespace RenneTro.Exambro
                     // Auto-launch starts only after a fully passing scan. Because autoCountdown is
                     // reset to 1, the exam opens on the second timer tick, about two seconds
                     // later.
-                    if (config.AutoLaunchKiosk) { autoCountdown = 1; StartAutoLaunchTimer(); }
+                    if (config.AutoLaunchKiosk && !settingsOpen) { autoCountdown = 1; StartAutoLaunchTimer(); }
                 }
                 else
                 {
@@ -607,15 +618,21 @@ namespace RenneTro.Exambro
 
         /// <summary>
         /// The timer is stopped before the modal dialog opens because timer ticks keep firing while
-        /// a dialog is shown, and could otherwise close this form underneath it. After a cancel or
-        /// a wrong password the countdown is not restarted; a rescan or the start button is needed.
+        /// a dialog is shown, and could otherwise close this form underneath it. After a cancel
+        /// without an export, or a wrong password, the countdown is not restarted; a rescan or the
+        /// start button is needed.
         /// </summary>
         private void BtnSwitchSchool_Click(object sender, EventArgs e)
         {
             StopAutoTimer();
-            // A rescan happens only when the dialog reports that settings were saved.
-            if (PromptProctorConfigDialog(this, config, true))
+            // A rescan happens only when the dialog reports that settings were saved or exported.
+            // One still running then is followed by another.
+            settingsOpen = true;
+            bool changed = PromptProctorConfigDialog(this, config, true);
+            settingsOpen = false;
+            if (changed)
             {
+                rescanPending = isScanning;
                 RunDiagnosticsAsync();
             }
         }
@@ -625,7 +642,8 @@ namespace RenneTro.Exambro
         // ====================================================================
         public static bool PromptProctorConfigDialog(IWin32Window owner, ExamConfig cfg, bool requireAuth)
         {
-            // Returns true only after the settings dialog is confirmed and the config is saved.
+            // Returns true only after the settings dialog is confirmed and the config is saved, or
+            // after an export changed the config.
             // When requireAuth is false, the password prompt is skipped and the settings dialog
             // opens directly.
             if (requireAuth)
@@ -664,6 +682,7 @@ namespace RenneTro.Exambro
                 }
             }
 
+            bool exported = false;
             using (Form form = new Form())
             {
                 form.Width = 540; form.Height = 470; form.FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -740,7 +759,7 @@ namespace RenneTro.Exambro
                 };
 
                 btnExport.Click += (s, ev) => {
-                    applyToCfg();
+                    applyToCfg(); exported = true;
                     using (SaveFileDialog sfd = new SaveFileDialog())
                     {
                         sfd.Title = "Ekspor File Konfigurasi Lab Sekolah (Tersegel)";
@@ -770,8 +789,9 @@ namespace RenneTro.Exambro
                 }
             }
             // Reached when the settings dialog is cancelled. Nothing is saved here, though an
-            // earlier export in the same dialog may already have changed cfg.
-            return false;
+            // earlier export in the same dialog may already have changed cfg, and then the caller
+            // rescans.
+            return exported;
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -67,6 +68,37 @@ namespace RenneTro.Exambro.Tests
                 Assert.Equal("Pembersihan Selesai", ProgramRun.CloseMessageBox());
                 Assert.True(remote.WaitForExit(5000));
                 ProgramRun.Until(() => ProgramRun.OnUi(form, () => icons[3].Text) == "[ LOLOS ]", "the rescan to pass row 4");
+                Close(form, program);
+            }
+        }
+
+        [Fact]
+        public void SettingsSavedDuringScanAreScannedAgain()
+        {
+            using (var slow = new TestServer("127.0.0.1", head => { Thread.Sleep(3000); return Ok(head); }))
+            using (var next = new TestServer("127.0.0.1", Ok))
+            {
+                ManualResetEvent program = ProgramRun.Start(null, "--url=" + slow.Url);
+                var form = ProgramRun.WaitForForm<PreFlightForm>();
+
+                ProgramRun.ClickLater(ProgramRun.Field<Button>(form, "btnSwitchSchool"));
+                Form prompt = ProgramRun.WaitForForm<Form>(f => f.Text == "Otentikasi Pengawas / Teknisi Lab");
+                ProgramRun.OnUi(prompt, () =>
+                {
+                    ProgramRun.AllControls(prompt).OfType<TextBox>().Single().Text = "EXIT_PASSWORD_PLACEHOLDER";
+                    ((Button)prompt.AcceptButton).PerformClick();
+                });
+                Form settings = ProgramRun.WaitForForm<Form>(f => f.Text == "Pengaturan Cepat Multi-Sekolah & Keamanan TKA");
+                ProgramRun.OnUi(settings, () =>
+                {
+                    ProgramRun.AllControls(settings).OfType<TextBox>().First().Text = next.Url;
+                    ((Button)settings.AcceptButton).PerformClick();
+                });
+                Assert.Equal("Tersimpan", ProgramRun.CloseMessageBox());
+
+                Assert.Equal("[ LOLOS ]", ScanResult(form)[4]);
+                Assert.Equal(1, next.Count("GET / "));
+                Assert.Equal(next.Url, ProgramRun.OnUi(form, () => ProgramRun.Field<Label>(form, "lblSchoolUrl").Text));
                 Close(form, program);
             }
         }
