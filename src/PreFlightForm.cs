@@ -174,13 +174,13 @@ namespace RenneTro.Exambro
             pnlIdentity.Size = new Size(700, 78);
             this.Controls.Add(pnlIdentity);
 
-            Label lblLabel1 = new Label();
-            lblLabel1.Text = "SEKOLAH / SERVER TUJUAN AKTIF:";
-            lblLabel1.Font = new Font("Segoe UI", 8f, FontStyle.Bold);
-            lblLabel1.ForeColor = Color.FromArgb(148, 163, 184);
-            lblLabel1.AutoSize = true;
-            lblLabel1.Location = new Point(14, 10);
-            pnlIdentity.Controls.Add(lblLabel1);
+            Label lblIdentityTitle = new Label();
+            lblIdentityTitle.Text = "SEKOLAH / SERVER TUJUAN AKTIF:";
+            lblIdentityTitle.Font = new Font("Segoe UI", 8f, FontStyle.Bold);
+            lblIdentityTitle.ForeColor = Color.FromArgb(148, 163, 184);
+            lblIdentityTitle.AutoSize = true;
+            lblIdentityTitle.Location = new Point(14, 10);
+            pnlIdentity.Controls.Add(lblIdentityTitle);
 
             lblSchoolName = new Label();
             lblSchoolName.Text = config.SchoolName;
