@@ -316,23 +316,23 @@ namespace RenneTro.Exambro
                     if (t.StartsWith("--school=", StringComparison.OrdinalIgnoreCase))
                     {
                         string val = t.Substring(9).Trim();
-                        string resolved = NormalizeSchoolInputToUrl(val, out string depCode, out string depName);
+                        string resolved = NormalizeSchoolInputToUrl(val, out string derivedCode, out string derivedName);
                         if (IsSafeSchoolHost(resolved))
                         {
                             cfg.TargetUrl = resolved;
-                            cfg.SchoolCode = depCode;
-                            cfg.SchoolName = depName;
+                            cfg.SchoolCode = derivedCode;
+                            cfg.SchoolName = derivedName;
                         }
                     }
                     else if (t.StartsWith("--url=", StringComparison.OrdinalIgnoreCase))
                     {
                         string val = t.Substring(6).Trim();
-                        string resolved = NormalizeSchoolInputToUrl(val, out string depCode, out string depName);
+                        string resolved = NormalizeSchoolInputToUrl(val, out string derivedCode, out string derivedName);
                         if (IsSafeSchoolHost(resolved))
                         {
                             cfg.TargetUrl = resolved;
-                            cfg.SchoolCode = depCode;
-                            cfg.SchoolName = depName;
+                            cfg.SchoolCode = derivedCode;
+                            cfg.SchoolName = derivedName;
                         }
                     }
                     else if (string.Equals(t, "--autostart", StringComparison.OrdinalIgnoreCase))
