@@ -46,7 +46,7 @@ namespace RenneTro.Exambro
         private Label lblSecurityBadge;
         /// <summary>
         /// Indexed 0 to 4 in the same order as checkNames and the SetCheckRow calls in the
-        /// completion handler. The size 5 must match both of those and the two five-step loops.
+        /// completion handler. The size 5 must match both of those.
         /// </summary>
         private Label[] lblStatusIcons = new Label[5];
         private Label[] lblStatusTexts = new Label[5];
@@ -239,7 +239,7 @@ namespace RenneTro.Exambro
             // Each row sits 38 pixels below the one before it, so y runs 36, 74, 112, 150 and 188.
             // The last row ends at 214, inside the 232-pixel panel. In each row the name is at x
             // 14, the badge at x 340 and the detail at x 422.
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < lblStatusIcons.Length; i++)
             {
                 int y = 36 + (i * 38);
                 Label lblName = new Label();
@@ -407,7 +407,7 @@ namespace RenneTro.Exambro
             lblSchoolUrl.Text = config.TargetUrl;
             lblSecurityBadge.Text = config.StrictTkaMode ? "MODE: TKA KETAT" : "MODE: STANDAR";
 
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < lblStatusIcons.Length; i++)
             {
                 lblStatusIcons[i].Text = "[ ... ]";
                 lblStatusIcons[i].ForeColor = Color.FromArgb(250, 204, 21);
